@@ -6,6 +6,8 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 namespace MessengerLite
 {
 	public partial class Form2 : Form
@@ -324,6 +326,80 @@ namespace MessengerLite
 			thread.IsBackground = true;
 			this.tx.Start();
 
+		}
+
+		/// <summary>
+		/// Discovery thread: asks for projectors about once a second until nDis is 1, and shows
+		/// the list only when it has grown, since DisplayIt clears the user's selection.
+		/// </summary>
+		private void ThreadProc()
+		{
+			string iniPath = Application.StartupPath + "\\" + "PJMessenger.ini";
+			StringBuilder strbld = new StringBuilder(256);
+			byte[] uchReply = new byte[1024];
+			int npjcnt = 0;
+			int nshown = 0;
+			int count;
+			DateTime until;
+			EndPoint from;
+			string sMac;
+			this.sDiscPjName = new string[256];
+			this.sDiscIPAddr = new string[256];
+			this.sDiscMacAddr = new string[256];
+			Module1.GetPrivateProfileString("Discovery", "ADDRESS", "255.255.255.255", strbld, strbld.Capacity, iniPath);
+			IPEndPoint target = new IPEndPoint(IPAddress.Parse(strbld.ToString()), Module1.nDiscoveryPort);
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			socket.EnableBroadcast = true;
+
+			while (Module1.nDis == 0)
+			{
+				socket.SendTo(new byte[] { 0x10 }, target);
+				until = DateTime.Now.AddSeconds(1);
+
+				while (Module1.nDis == 0 && DateTime.Now < until)
+				{
+					// Waits without blocking in the socket: under Mono a blocking receive with a
+					// timeout did not return while the UI thread spun on tx.IsAlive.
+					if (socket.Available == 0)
+					{
+						Thread.Sleep(10);
+						continue;
+					}
+					from = new IPEndPoint(IPAddress.Any, 0);
+
+					try
+					{
+						count = socket.ReceiveFrom(uchReply, ref from);
+					}
+					catch (SocketException)
+					{
+						continue;
+					}
+
+					if (count < 7 || uchReply[0] != 0x11 || npjcnt >= 256)
+					{
+						continue;
+					}
+					sMac = BitConverter.ToString(uchReply, 1, 6);
+
+					// A projector that answers again is listed once, by its MAC.
+					if (Array.IndexOf(this.sDiscMacAddr, sMac, 0, npjcnt) < 0)
+					{
+						this.sDiscMacAddr[npjcnt] = sMac;
+						this.sDiscIPAddr[npjcnt] = ((IPEndPoint)from).Address.ToString();
+						this.sDiscPjName[npjcnt] = Encoding.UTF8.GetString(uchReply, 7, count - 7);
+						++npjcnt;
+					}
+				}
+
+				if (npjcnt > nshown)
+				{
+					nshown = npjcnt;
+					this.BeginInvoke(new DisplayItDelegate(this.DisplayIt), new object[] { npjcnt });
+				}
+			}
+
+			socket.Close();
 		}
 
 		/// <summary>

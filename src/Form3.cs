@@ -1,6 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace MessengerLite
@@ -444,6 +449,205 @@ namespace MessengerLite
 				+ Int16.Parse(parts[3]);
 
 			return (uint)value;
+		}
+
+		/// <summary>
+		/// The bar runs to 12: DisplayIt3 sets 6 at the mid-point and 12 at Complete.
+		/// </summary>
+		private void Form3_Load(object sender, EventArgs e)
+		{
+			this.progressBar1.Maximum = 12;
+			Thread thread = new Thread(new ThreadStart(this.ThreadProc3));
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		/// <summary>
+		/// Transfer thread: carries out the mode and posts its final status last, after storing it
+		/// for Form3_FormClosing.
+		/// </summary>
+		private void ThreadProc3()
+		{
+			int nstat = this.Transfer();
+			Module1.nThreadStatus = nstat;
+			this.PostStatus(nstat);
+		}
+
+		private void PostStatus(int nstat)
+		{
+			this.BeginInvoke(new Form3.DisplayItDelegate3(this.DisplayIt3), new Object[] { nstat });
+		}
+
+		private int Transfer()
+		{
+			byte[] uchReply;
+			int nstat;
+			int index;
+
+			if (this.nReadorWrite == 2)
+			{
+				this.PostStatus(103);
+				nstat = this.Request(this.uchSendDataForOnOff, this.uchSendDataForOnOff.Length, out uchReply);
+				return nstat == 0 ? 13 : nstat;
+			}
+			if (this.nReadorWrite == 1 && this.nAllorEach == 1)
+			{
+				this.PostStatus(100);
+				return this.Request(this.uchSendData, this.nlen, out uchReply);
+			}
+			if (this.nReadorWrite == 1)
+			{
+				this.PostStatus(1000);
+
+				for (index = 0; index < this.nSendNo.Length; ++index)
+				{
+					this.PostStatus(1000 + this.nSendNo[index]);
+					nstat = this.Request(this.uchSendDataAll[index], this.nlenAll[index], out uchReply);
+
+					if (nstat != 0)
+					{
+						return nstat;
+					}
+				}
+				return 10;
+			}
+			if (this.nAllorEach == 1)
+			{
+				this.PostStatus(101);
+				nstat = this.Request(this.uchSendDataForTextInfo, this.nleninfo, out this.uchGetTitle);
+
+				if (nstat != 0)
+				{
+					return nstat;
+				}
+				this.sGetTitle = Encoding.UTF8.GetString(this.uchGetTitle);
+				this.PostStatus(102);
+				nstat = this.Request(this.uchSendDataForGet, this.nlenget, out this.uchGetMessage);
+
+				if (nstat != 0)
+				{
+					return nstat;
+				}
+				this.sGetMessage = Encoding.UTF8.GetString(this.uchGetMessage);
+				return 14;
+			}
+			this.sGetTitleAll = new string[12];
+			this.sGetMessageAll = new string[12];
+			nstat = this.GetAll(2000, this.uchSendDataForTextInfo, this.nleninfo, this.sGetTitleAll);
+
+			if (nstat != 0)
+			{
+				return nstat;
+			}
+			this.PostStatus(12);
+			nstat = this.GetAll(3000, this.uchSendDataForGet, this.nlenget, this.sGetMessageAll);
+			return nstat == 0 ? 11 : nstat;
+		}
+
+		/// <summary>
+		/// Asks IDs 1 to 12 in turn; an empty slot (4) leaves its entry empty.
+		/// </summary>
+		private int GetAll(int nphase, byte[] uchRequest, int nrequestlen, string[] sResult)
+		{
+			byte[] uchReply;
+			int nstat;
+			int id;
+			this.PostStatus(nphase);
+
+			for (id = 1; id <= 12; ++id)
+			{
+				this.PostStatus(nphase + id);
+				uchRequest[1] = (byte)id;
+				nstat = this.Request(uchRequest, nrequestlen, out uchReply);
+
+				if (nstat == 0)
+				{
+					sResult[id - 1] = Encoding.UTF8.GetString(uchReply);
+				}
+				else if (nstat != 4)
+				{
+					return nstat;
+				}
+			}
+			return 0;
+		}
+
+		/// <summary>
+		/// One request on its own connection. Returns 0 with the reply data, the projector's
+		/// result code, or the status of what failed.
+		/// </summary>
+		private int Request(byte[] uchRequest, int nrequestlen, out byte[] uchReply)
+		{
+			Socket socket;
+			MemoryStream stream = new MemoryStream();
+			byte[] buffer = new byte[1024];
+			int count;
+			byte[] uchAll;
+			uchReply = null;
+
+			if (this.bCancel)
+			{
+				return 21;
+			}
+
+			try
+			{
+				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			}
+			catch (SocketException)
+			{
+				return 15;
+			}
+
+			using (socket)
+			{
+				socket.ReceiveTimeout = 5000;
+
+				try
+				{
+					socket.Connect(new IPAddress((uint)IPAddress.HostToNetworkOrder((int)this.convertStringToULONG(this.sIPAddress))), Module1.nMessagePort);
+				}
+				catch (SocketException)
+				{
+					return 16;
+				}
+
+				try
+				{
+					socket.Send(uchRequest, nrequestlen, SocketFlags.None);
+					socket.Shutdown(SocketShutdown.Send);
+				}
+				catch (SocketException)
+				{
+					return 18;
+				}
+
+				try
+				{
+					while ((count = socket.Receive(buffer)) > 0)
+					{
+						stream.Write(buffer, 0, count);
+					}
+				}
+				catch (SocketException ex)
+				{
+					return ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock ? 8 : 19;
+				}
+			}
+
+			uchAll = stream.ToArray();
+
+			if (uchAll.Length == 0)
+			{
+				return 17;
+			}
+			if (uchAll[0] != 0)
+			{
+				return uchAll[0] <= 5 ? uchAll[0] : 9;
+			}
+			uchReply = new byte[uchAll.Length - 1];
+			Array.Copy(uchAll, 1, uchReply, 0, uchReply.Length);
+			return 0;
 		}
 
 		/// <summary>
