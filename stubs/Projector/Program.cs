@@ -17,7 +17,7 @@ namespace MessengerLite.Stubs
 		private const int nDiscoveryPort = 7711;
 		private string sName;
 		private IPAddress ip;
-		private byte[] uchMac = new byte[6];
+		private byte[] uchDiscoveryReply;
 		private string[] sTitle = new string[13];
 		private string[] sMessage = new string[13];
 
@@ -34,7 +34,12 @@ namespace MessengerLite.Stubs
 				projectors[index] = new Projector();
 				projectors[index].sName = args[3 * index];
 				projectors[index].ip = IPAddress.Parse(args[3 * index + 1]);
-				projectors[index].uchMac = Array.ConvertAll(args[3 * index + 2].Split('-'), part => Convert.ToByte(part, 16));
+				MemoryStream reply = new MemoryStream();
+				reply.WriteByte(0x11);
+				reply.Write(Array.ConvertAll(args[3 * index + 2].Split('-'), part => Convert.ToByte(part, 16)), 0, 6);
+				byte[] name = Encoding.UTF8.GetBytes(projectors[index].sName);
+				reply.Write(name, 0, name.Length);
+				projectors[index].uchDiscoveryReply = reply.ToArray();
 				replies[index] = new UdpClient(new IPEndPoint(projectors[index].ip, 0));
 				TcpListener listener = new TcpListener(projectors[index].ip, Projector.nMessagePort);
 				listener.Start();
@@ -47,12 +52,7 @@ namespace MessengerLite.Stubs
 
 				for (index = 0; request.Length > 0 && request[0] == 0x10 && index < projectors.Length; ++index)
 				{
-					MemoryStream reply = new MemoryStream();
-					reply.WriteByte(0x11);
-					reply.Write(projectors[index].uchMac, 0, 6);
-					byte[] name = Encoding.UTF8.GetBytes(projectors[index].sName);
-					reply.Write(name, 0, name.Length);
-					replies[index].Send(reply.ToArray(), (int)reply.Length, from);
+					replies[index].Send(projectors[index].uchDiscoveryReply, projectors[index].uchDiscoveryReply.Length, from);
 				}
 			}
 		}
