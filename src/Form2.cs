@@ -163,9 +163,9 @@ namespace MessengerLite
 				// file rather than overwriting them.
 				this.ReadProjectorListFile();
 
-				// The saved list holds at most 64 projectors; when it is already full, nothing is
-				// added or written.
-				if (this.m_IpListCnt >= 64)
+				// The saved list holds at most 64 projectors; when the selected ones do not all fit,
+				// nothing is added or written.
+				if (this.m_IpListCnt + selected.Count > 64)
 				{
 					MessageBox.Show("Maximun PROJECTOR number is " + 64 + ".", "PJMessenger Lite", MessageBoxButtons.OK,
 						MessageBoxIcon.Exclamation);

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -75,6 +76,34 @@ namespace MessengerLite.Tests
 			Assert.Equal(new string[] { "Old", "127.0.0.9", "00-00-00-00-00-01", "1", "" }, Row(saved, 0));
 			Assert.Equal(new string[] { "Hall A", "127.0.0.2", "00-11-22-33-44-55", "1", "" }, Row(saved, 1));
 			Assert.Equal(new string[] { "Room 5", "127.0.0.3", "00-11-22-33-44-66", "1", "" }, Row(saved, 2));
+		}
+
+		[Fact]
+		public void SelectedProjectorsThatDoNotAllFitAreNotAdded()
+		{
+			StringBuilder ini = new StringBuilder("[Discovery]\nADDRESS=127.0.0.1\n[Projector List]\nCOUNT=63\n");
+
+			for (int index = 1; index <= 63; ++index)
+			{
+				ini.AppendFormat("NAME-{0}=P{0}\nIP-{0}=127.0.1.{0}\n", index);
+			}
+			File.WriteAllText(Harness.sIniPath, ini.ToString());
+			Harness.Run(form =>
+			{
+				ListView list = (ListView)form.Controls["listView1"];
+
+				if (list.Items.Count == 2 && list.SelectedIndices.Count == 0)
+				{
+					list.Items[0].Selected = true;
+					list.Items[1].Selected = true;
+					form.BeginInvoke((MethodInvoker)((Button)form.Controls["button1"]).PerformClick);
+				}
+			});
+
+			Assert.Equal(1, Harness.nMessageBoxes);
+			Form2 saved = new Form2();
+			saved.ReadProjectorListFile();
+			Assert.Equal(63u, saved.m_IpListCnt);
 		}
 	}
 }
