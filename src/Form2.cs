@@ -436,7 +436,7 @@ namespace MessengerLite
 				e.Cancel = true;
 			}
 
-			if (this.m_IpListCnt >= 64)
+			if (this.m_IpListCnt >= 64 && this.DialogResult == DialogResult.OK)
 			{
 				e.Cancel = true;
 
