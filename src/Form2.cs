@@ -353,7 +353,14 @@ namespace MessengerLite
 
 			while (Module1.nDis == 0)
 			{
-				socket.SendTo(new byte[] { 0x10 }, target);
+				// With no network the request cannot be sent; the thread waits and asks again.
+				try
+				{
+					socket.SendTo(new byte[] { 0x10 }, target);
+				}
+				catch (SocketException)
+				{
+				}
 				until = DateTime.Now.AddSeconds(1);
 
 				while (Module1.nDis == 0 && DateTime.Now < until)
