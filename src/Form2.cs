@@ -182,12 +182,12 @@ namespace MessengerLite
 							selectedIndex = (int)enumerator.Current;
 							// Sub-item 0 is the item text (name), 1 the IP and 2 the MAC, matching
 							// the column order built in the constructor.
-							this.sProjectorName[(int)this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[0].Text;
-							this.sIPAddr[(int)this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[1].Text;
-							this.sMacAddr[(int)this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[2].Text;
+							this.sProjectorName[this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[0].Text;
+							this.sIPAddr[this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[1].Text;
+							this.sMacAddr[this.m_IpListCnt] = this.listView1.Items[selectedIndex].SubItems[2].Text;
 							// New entries are stored with Auth "1" and an empty password.
-							this.sAuth[(int)m_IpListCnt] = "1";
-							this.sPass[(int)m_IpListCnt] = "";
+							this.sAuth[this.m_IpListCnt] = "1";
+							this.sPass[this.m_IpListCnt] = "";
 							this.m_IpListCnt = this.m_IpListCnt + 1;
 						}
 						while (enumerator.MoveNext());
@@ -247,7 +247,7 @@ namespace MessengerLite
 
 			// COUNT is parsed as a 16-bit integer, so a non-numeric value throws here.
 			this.m_IpListCnt = (uint)Convert.ToInt16(strWork);
-			count = (int)m_IpListCnt;
+			count = (int)this.m_IpListCnt;
 			index = 0;
 
 			if (index < count)
