@@ -257,26 +257,21 @@ namespace MessengerLite
 					// Keys are numbered from 1, so slot 0 is read from NAME-1, IP-1 and so on.
 					string nameKey = string.Format("NAME-{0}", (index + 1));
 					Module1.GetPrivateProfileString("Projector List", nameKey, "", strbld, strbld.Capacity, iniPath);
-					string nameValue = strbld.ToString();
-					this.sProjectorName[index] = nameValue;
+					this.sProjectorName[index] = strbld.ToString();
 					string ipKey = string.Format("IP-{0}", (index + 1));
 					Module1.GetPrivateProfileString("Projector List", ipKey, "", strbld, strbld.Capacity, iniPath);
-					string ipValue = strbld.ToString();
-					this.sIPAddr[index] = ipValue;
+					this.sIPAddr[index] = strbld.ToString();
 					string macKey = string.Format("MAC-{0}", (index + 1));
 					Module1.GetPrivateProfileString("Projector List", macKey, "", strbld, strbld.Capacity, iniPath);
-					string macValue = strbld.ToString();
-					this.sMacAddr[index] = macValue;
+					this.sMacAddr[index] = strbld.ToString();
 					string authKey = string.Format("Auth-{0}", (index + 1));
 					Module1.GetPrivateProfileString("Projector List", authKey, "", strbld, strbld.Capacity, iniPath);
-					string authValue = strbld.ToString();
-					this.sAuth[index] = authValue;
+					this.sAuth[index] = strbld.ToString();
 					// The Windows profile API matches key names without regard to case, so
 					// "PASS-n" here and "Pass-n" in the writer refer to the same entry.
 					string passKey = string.Format("PASS-{0}", (index + 1));
 					Module1.GetPrivateProfileString("Projector List", passKey, "", strbld, strbld.Capacity, iniPath);
-					strWork = strbld.ToString();
-					this.sPass[index] = strWork;
+					this.sPass[index] = strbld.ToString();
 
 					++index;
 				}
@@ -321,9 +316,8 @@ namespace MessengerLite
 		{
 			Trace.WriteLine("Load");
 			Module1.nDis = 0;
-			System.Threading.Thread thread = new Thread(new ThreadStart(this.ThreadProc));
-			this.tx = thread;
-			thread.IsBackground = true;
+			this.tx = new Thread(new ThreadStart(this.ThreadProc));
+			this.tx.IsBackground = true;
 			this.tx.Start();
 
 		}
