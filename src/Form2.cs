@@ -114,7 +114,7 @@ namespace MessengerLite
 		}
 
 		/// <summary>
-		/// Displays
+		/// Shows the first npjcnt discovered projectors in the list.
 		/// </summary>
 		private void DisplayIt(int npjcnt)
 		{
