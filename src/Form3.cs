@@ -761,10 +761,7 @@ namespace MessengerLite
 		/// </summary>
 		private void button1_Click(object sender, EventArgs e)
 		{
-			Form3.DisplayItDelegate3 displayDelegate = new Form3.DisplayItDelegate3(this.DisplayIt3);
-			Object[] args = new Object[1];
-			args[0] = 105;
-			this.BeginInvoke(displayDelegate, args);
+			this.BeginInvoke(new Form3.DisplayItDelegate3(this.DisplayIt3), new Object[] { 105 });
 			this.bCancel = true;
 		}
 		private delegate void DisplayItDelegate3(int nstat);
